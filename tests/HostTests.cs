@@ -98,7 +98,7 @@ public class HostTests : IDisposable
     }
 
     [Fact]
-    public void Start_WhenNotRunning_DropsStaleInfo_LaunchesApp_AndRelays()
+    public void Start_WhenNotRunning_WithStaleInfo_LaunchesAppWithTray_AndRelays()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(info));
         File.WriteAllText(info, "{\"port\":1,\"token\":\"stale\"}"); // nothing listens there
