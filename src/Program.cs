@@ -195,7 +195,7 @@ namespace EVRANOHost
                 while (i < json.Length && json[i] != '"')
                 {
                     // The character after a backslash is kept literally.
-                    if (json[i] == '\\' && i + 1 < json.Length) { i++; sb.Append(json[i] == '/' ? '/' : json[i]); }
+                    if (json[i] == '\\' && i + 1 < json.Length) { i++; sb.Append(json[i]); }
                     else sb.Append(json[i]);
                     i++;
                 }
