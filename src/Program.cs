@@ -22,8 +22,7 @@ namespace EVRANOHost
                 {
                     string a = (raw ?? string.Empty).Trim();
                     // Only the first argument that looks like an extension origin or id is taken.
-                    // It must be under 120 characters and use only word characters and @ . : / { }
-                    // -.
+                    // It must be under 120 characters and use only word characters and @ . : / { } -.
                     if ((a.StartsWith("chrome-extension://") || a.Contains("@") || a.StartsWith("{")) && a.Length < 120
                         && Regex.IsMatch(a, @"^[\w@.:/{}\-]+$")) { caller = a; break; }
                 }
